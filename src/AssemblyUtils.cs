@@ -238,7 +238,7 @@ namespace Telrovik.Utils
             return methodCall.Method;
         }
 
-        public static MethodInfo GetGenericMethod(Expression<Action> expression)
+        public static MethodInfo GetGenericMethod(this Expression<Action> expression)
         {
             var methodCall = (MethodCallExpression) expression.Body;
             return methodCall.Method.GetGenericMethodDefinition();
