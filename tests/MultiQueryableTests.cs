@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using Telrovik.Utils.Query;
+using Xunit;
+
+namespace Telrovik.Utils.Tests
+{
+    public class MultiQueryableTests
+    {
+        public class Row
+        {
+            public string G { get; set; }
+            public int N { get; set; }
+            public bool F { get; set; }
+        }
+
+        public class LargeRows : MultiQueryable<Row>
+        {
+            public LargeRows(params IQueryable<Row>[] queries) : base(queries)
+            {
+                ReplaceQueries(q => ((IQueryable<Row>)q).Where(r => r.N > 1));
+            }
+        }
+
+        private static IQueryable<Row> Source(params (string G, int N, bool F)[] rows)
+        {
+            return rows.Select(r => new Row { G = r.G, N = r.N, F = r.F }).ToList().AsQueryable();
+        }
+
+        private readonly IQueryable<Row> first = Source(("x", 1, true), ("y", 2, false));
+        private readonly IQueryable<Row> second = Source(("x", 3, true), ("z", 4, true));
+
+        [Fact]
+        public void QueriesRunOverAllSourcesAndAreCombined()
+        {
+            var rows = new MultiQueryable<Row>(first, second);
+
+            Assert.Equal(new[] { 2, 3, 4 }, rows.Where(r => r.N > 1).Select(r => r.N).ToArray());
+            Assert.Equal(new[] { "x", "y", "z" }, rows.Select(r => r.G).Distinct().ToArray().OrderBy(g => g));
+
+            var groups = rows.GroupBy(r => r.G)
+                .Select(g => new { g.Key, Sum = g.Sum(r => r.N), Count = g.Count(), Any = g.Any(r => r.N > 2), All = g.All(r => r.F), Has = g.Select(r => r.N).Contains(1) })
+                .ToArray()
+                .OrderBy(g => g.Key)
+                .ToArray();
+            Assert.Equal(new[] { "x", "y", "z" }, groups.Select(g => g.Key));
+            Assert.Equal(new { Key = "x", Sum = 4, Count = 2, Any = true, All = true, Has = true }, groups[0]);
+            Assert.Equal(new { Key = "y", Sum = 2, Count = 1, Any = false, All = false, Has = false }, groups[1]);
+        }
+
+        [Fact]
+        public void ScalarsAreCombinedOverAllSources()
+        {
+            var rows = new MultiQueryable<Row>(first, second);
+
+            Assert.Equal(4, rows.Count());
+            Assert.Equal(10, rows.Sum(r => r.N));
+            Assert.True(rows.Any(r => r.G == "z"));
+            Assert.False(rows.All(r => r.F));
+            Assert.Equal(3, rows.First(r => r.N > 2).N);
+            Assert.Equal(1, rows.FirstOrDefault().N);
+            Assert.Null(rows.FirstOrDefault(r => r.N > 9));
+            Assert.Equal(2, rows.Single(r => r.G == "y").N);
+            Assert.Null(rows.SingleOrDefault(r => r.G == "w"));
+            Assert.Throws<InvalidOperationException>(() => rows.Single(r => r.G == "x"));
+            Assert.Throws<InvalidOperationException>(() => rows.First(r => r.N > 9));
+        }
+
+        [Fact]
+        public void ConcatAndUnionJoinTheSources()
+        {
+            var third = Source(("w", 5, false));
+            var rows = new MultiQueryable<Row>(first, second);
+
+            Assert.Equal(5, rows.Concat(new MultiQueryable<Row>(third)).Count());
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, rows.Union(new MultiQueryable<Row>(third)).Select(r => r.N).ToArray().OrderBy(n => n));
+            Assert.Throws<NotSupportedException>(() => rows.GroupBy(r => r.G).Select(g => g.Key).Concat(new MultiQueryable<Row>(third).Select(r => r.G)).ToArray());
+        }
+
+        [Fact]
+        public void ADerivedClassReplacesItsQueries()
+        {
+            var rows = new LargeRows(first, second);
+
+            Assert.Equal(new[] { 2, 3, 4 }, rows.Select(r => r.N).ToArray());
+            Assert.Equal(3, rows.Count());
+        }
+    }
+}
