@@ -211,9 +211,9 @@ namespace Telrovik.Utils
                 // up on the underlying struct.
                 propType = Nullable.GetUnderlyingType(property.PropertyType) ?? propType;
 
-                // The flag passes on only whether the last intermediate segment was nullable. For
-                // "A.B" with A of type int?, B's type comes back wrapped in Nullable<>.
-                return propType.GetPropertyType(props[1], Nullable.GetUnderlyingType(property.PropertyType) != null);
+                // The flag is passed on, set as well by a nullable segment. For "A.B" with A of type
+                // int?, B's type comes back wrapped in Nullable<>.
+                return propType.GetPropertyType(props[1], returnNullable || Nullable.GetUnderlyingType(property.PropertyType) != null);
             }
             else
             {

@@ -78,15 +78,13 @@ namespace Telrovik.Utils
 
                     hash = algorithm.ComputeHash(passwordBytes);
 
-                    // Each further round hashes the previous hash followed by salt.Length bytes
-                    // taken from that hash, not from the salt. Salts longer than 32 bytes make
-                    // this copy throw.
+                    // Each further round hashes the previous hash followed by the salt.
                     for (int i = 1; i < iterations; i++)
                     {
                         var rehash = new byte[hash.Length + salt.Length];
                         Array.Copy(hash, rehash, hash.Length);
 
-                        Array.Copy(hash, 0, rehash, hash.Length, salt.Length);
+                        Array.Copy(salt, 0, rehash, hash.Length, salt.Length);
 
                         hash = algorithm.ComputeHash(rehash);
                     }

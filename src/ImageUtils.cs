@@ -39,10 +39,11 @@ namespace Telrovik.Utils
                 g.Clear(Color.White);
                 var offsetX = 0;
                 var offsetY = 0;
-                // Only vertical padding is centred; a tall image is drawn left-aligned with white
-                // on the right.
+                // The image is centred: a wide one vertically, a tall one horizontally.
                 if (image.Width == width)
                     offsetY = (height - image.Height) / 2;
+                else
+                    offsetX = (width - image.Width) / 2;
                 g.DrawImage(image, offsetX, offsetY);
 
                 // The clone is returned because the bitmap is disposed on leaving the using block.

@@ -99,6 +99,7 @@ namespace Telrovik.Utils.Tests
         {
             Assert.Equal(typeof(int), typeof(Dog).GetPropertyType("Owner.Id"));
             Assert.Equal(typeof(int?), typeof(Dog).GetPropertyType("Age"));
+            Assert.Equal(typeof(int?), typeof(Dog).GetPropertyType("Owner.Id", true));
             Assert.Equal(typeof(DateTime?), AssemblyUtils.GetPropertyType<Dog>("Owner.Since"));
             Assert.Equal(typeof(int?), typeof(Dog).GetPropertyType("Tag.Code"));
             Assert.Throws<ArgumentOutOfRangeException>(() => typeof(Dog).GetPropertyType("Owner.Missing"));

@@ -25,6 +25,15 @@ namespace Telrovik.Utils.Tests
         }
 
         [Fact]
+        public void SaltsLongerThanTheHashAreUsed()
+        {
+            var hash = CryptoUtils.GenerateHash(Secure("Passwort"), CryptoUtils.Algorithm.SHA256, 40);
+
+            Assert.Equal(40, hash[2]);
+            Assert.True(CryptoUtils.VerifyHash(Secure("Passwort"), hash));
+        }
+
+        [Fact]
         public void MalformedHashesAreRejected()
         {
             Assert.False(CryptoUtils.IsValid(new byte[] { 1, 1, 16, 4 }));

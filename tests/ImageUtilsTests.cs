@@ -30,6 +30,19 @@ namespace Telrovik.Utils.Tests
         }
 
         [Fact]
+        public void AppendSpaceCentresATallImageHorizontally()
+        {
+            using (var image = CreateImage(10, 40))
+            using (var padded = (Bitmap)image.AppendSpace(1, 1))
+            {
+                Assert.Equal(new Size(40, 40), padded.Size);
+                Assert.True(IsWhite(padded.GetPixel(5, 20)));
+                Assert.False(IsWhite(padded.GetPixel(20, 20)));
+                Assert.True(IsWhite(padded.GetPixel(35, 20)));
+            }
+        }
+
+        [Fact]
         public void ResizeFitsIntoTheBoundsKeepingTheRatio()
         {
             using (var image = CreateImage(100, 50))
