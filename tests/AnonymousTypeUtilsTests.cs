@@ -20,9 +20,22 @@ namespace Telrovik.Utils.Tests
         {
             public int Init;
 
-            public Parent()
+            protected Parent()
             {
                 Init = 7;
+            }
+        }
+
+        public class Observable : INotifyPropertyChanged
+        {
+            public readonly List<string> Raised = new List<string>();
+
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public void OnPropertyChanged(string propertyName)
+            {
+                Raised.Add(propertyName);
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
@@ -76,6 +89,12 @@ namespace Telrovik.Utils.Tests
 
             Assert.Equal(new[] { "A" }, changed);
             Assert.Equal(5, type.GetProperty("A").GetValue(instance));
+            Assert.Equal(6, type.GetProperty("A").GetValue(AnonymousTypeUtils.CreateObject(new Dictionary<string, object> { { "A", 6 } }, type)));
+
+            var observed = AnonymousTypeUtils.CreateType(Properties(("A", typeof(int))), true, typeof(Observable));
+            var observable = (Observable)Activator.CreateInstance(observed);
+            observed.GetProperty("A").SetValue(observable, 1);
+            Assert.Equal(new[] { "A" }, observable.Raised);
         }
 
         [Fact]
@@ -92,6 +111,22 @@ namespace Telrovik.Utils.Tests
             Assert.Equal("n", ((INamed)Create(named, "n", 3)).Name);
             Assert.Throws<ArgumentException>(() => AnonymousTypeUtils.CreateType(Properties(("Age", typeof(int))), false, null, typeof(INamed)));
             Assert.Throws<ArgumentException>(() => AnonymousTypeUtils.CreateType(Properties(("Name", typeof(int))), false, null, typeof(INamed)));
+
+            var namedLong = AnonymousTypeUtils.CreateType(Properties(("Name", typeof(string)), ("Age", typeof(long))), false, null, typeof(INamed));
+            Assert.Equal(typeof(long), namedLong.GetProperty("Age").PropertyType);
+            Assert.Equal("m", ((INamed)Create(namedLong, "m", 3L)).Name);
+        }
+
+        [Fact]
+        public void PropertyAttributesAreAttachedAndNameTheType()
+        {
+            var attributes = new[] { new PropertyDefinition.AttributeInfo(() => new DescriptionAttribute("d")) };
+            var described = AnonymousTypeUtils.CreateType(new[] { new PropertyDefinition("A", typeof(int), attributes) });
+            var plain = AnonymousTypeUtils.CreateType(Properties(("A", typeof(int))));
+
+            Assert.Equal("d", described.GetProperty("A").GetCustomAttribute<DescriptionAttribute>().Description);
+            Assert.Null(plain.GetProperty("A").GetCustomAttribute<DescriptionAttribute>());
+            Assert.NotEqual(plain.GetGenericTypeDefinition(), described.GetGenericTypeDefinition());
         }
 
         [Fact]

@@ -81,9 +81,9 @@ namespace Telrovik.Utils.AnonymousTypes
 		/// <returns>Das erzeugte Objekt.</returns>
 		public static object CreateObject(IDictionary<string, object> valueDictionary, Type anonymousType)
 		{
-			// Requires exactly one public constructor. A type created as mutable also has a
-			// parameterless constructor, so Single throws for it.
-			var ctor = anonymousType.GetConstructors().Single();
+			// The constructor that takes the values; a type created as mutable also has a
+			// parameterless one.
+			var ctor = anonymousType.GetConstructors().Single(c => c.GetParameters().Any());
 			// Values are matched to constructor parameters by name, which equals the property
 			// name. A parameter without a dictionary key throws KeyNotFoundException, and extra
 			// keys are ignored.
@@ -363,8 +363,8 @@ namespace Telrovik.Utils.AnonymousTypes
 
 			if (parent != null)
 			{
-				// Non-public parameterless constructors also count here. The generated
-				// constructors, however, only look at public ones.
+				// Non-public parameterless constructors also count here, as in the generated
+				// constructors.
 				if (!parent.GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
 					.Any(c => !c.GetParameters().Any()))
 					throw new ArgumentException($@"Parent type ""{parent.FullName}"" is not supported because it does not have a default constructor");
@@ -536,7 +536,7 @@ namespace Telrovik.Utils.AnonymousTypes
 		/// <remarks>This method generates type names by encoding the type name and all interfaces into the type name itself. However, the naming convention is considered an implementation detail.</remarks>
 		private static string GenerateTypeDefinitionName(Type parentType, IEnumerable<Type> interfaces)
 		{
-			return $"<>f__TelrovikUtilsAnonymousType{GenerateTypeDefinitionName(parentType.Name + string.Join(",", interfaces.Select(i => i.FullName).OrderBy(n => n)))}";
+			return $"<>f__TelrovikUtilsAnonymousType{GenerateTypeDefinitionName(parentType.FullName + string.Join(",", interfaces.Select(i => i.FullName).OrderBy(n => n)))}";
 		}
 
 		/// <summary>
@@ -643,13 +643,12 @@ namespace Telrovik.Utils.AnonymousTypes
 			{
 				if (parent != null && AssemblyUtils.Implements<INotifyPropertyChanged>(parent))
 				{
-					// Only a non-public OnPropertyChanged(string) or RaisePropertyChanged(string)
-					// of the base is used, looked up in that order. A public method with the same
-					// name is not found.
-					var propChangeMethod = typeBuilder.BaseType.GetMethod("OnPropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance, Type.DefaultBinder, new[] { typeof(string) }, null);
+					// An OnPropertyChanged(string) or RaisePropertyChanged(string) of the base,
+					// public or not, is used, looked up in that order.
+					var propChangeMethod = typeBuilder.BaseType.GetMethod("OnPropertyChanged", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, Type.DefaultBinder, new[] { typeof(string) }, null);
 					if (propChangeMethod == null)
 					{
-						propChangeMethod = typeBuilder.BaseType.GetMethod("RaisePropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance, Type.DefaultBinder, new[] { typeof(string) }, null);
+						propChangeMethod = typeBuilder.BaseType.GetMethod("RaisePropertyChanged", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, Type.DefaultBinder, new[] { typeof(string) }, null);
 					}
 
 					if (propChangeMethod == null)
@@ -733,7 +732,7 @@ namespace Telrovik.Utils.AnonymousTypes
 				.ToArray();
 
 			// Wenn wir erben und der Parenttyp einen parameterlosen Konstruktor hat, muss dieser vom generierten Konstruktor aufgerufen werden
-			var emptyParentConstructor = parent?.GetConstructors()
+			var emptyParentConstructor = parent?.GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
 				.Where(c => !c.GetParameters().Any())
 				.FirstOrDefault();
 

@@ -21,6 +21,11 @@ namespace Telrovik.Utils.AnonymousTypes
 			Attributes = new AttributeInfo[0];
 		}
 
+		public PropertyDefinition(string name, Type type, IEnumerable<AttributeInfo> attributes) : this(name, type)
+		{
+			Attributes = attributes ?? throw new ArgumentNullException("attributes");
+		}
+
 		public string Name { get; }
 		public Type Type { get; }
 		
