@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using Telrovik.Utils.Query;
 using Xunit;
 
@@ -22,6 +25,60 @@ namespace Telrovik.Utils.Tests
             }
         }
 
+        /// <summary>
+        /// A source bound to its own context: like Entity Framework, its provider refuses an
+        /// expression that holds the query of another source.
+        /// </summary>
+        private class ContextQuery<T> : IQueryable<T>, IQueryProvider
+        {
+            private readonly IQueryable<T> inner;
+            private readonly IQueryable root;
+
+            public ContextQuery(IQueryable<T> inner, IQueryable root = null)
+            {
+                this.inner = inner;
+                this.root = root ?? inner;
+            }
+
+            public Expression Expression => inner.Expression;
+            public Type ElementType => typeof(T);
+            public IQueryProvider Provider => this;
+            public IEnumerator<T> GetEnumerator() => inner.GetEnumerator();
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+            public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
+            {
+                return new ContextQuery<TElement>(root.Provider.CreateQuery<TElement>(Own(expression)), root);
+            }
+
+            public TResult Execute<TResult>(Expression expression) => root.Provider.Execute<TResult>(Own(expression));
+            public IQueryable CreateQuery(Expression expression) => throw new NotSupportedException();
+            public object Execute(Expression expression) => throw new NotSupportedException();
+
+            private Expression Own(Expression expression)
+            {
+                new ForeignQueryFinder(root).Visit(expression);
+                return expression;
+            }
+        }
+
+        private class ForeignQueryFinder : ExpressionVisitor
+        {
+            private readonly IQueryable root;
+
+            public ForeignQueryFinder(IQueryable root)
+            {
+                this.root = root;
+            }
+
+            protected override Expression VisitConstant(ConstantExpression node)
+            {
+                if (node.Value is IQueryable && node.Value != root)
+                    throw new NotSupportedException("Die Abfrage enthält eine Abfrage eines anderen Kontexts.");
+                return node;
+            }
+        }
+
         private static IQueryable<Row> Source(params (string G, int N, bool F)[] rows)
         {
             return rows.Select(r => new Row { G = r.G, N = r.N, F = r.F }).ToList().AsQueryable();
@@ -39,13 +96,21 @@ namespace Telrovik.Utils.Tests
             Assert.Equal(new[] { "x", "y", "z" }, rows.Select(r => r.G).Distinct().ToArray().OrderBy(g => g));
 
             var groups = rows.GroupBy(r => r.G)
-                .Select(g => new { g.Key, Sum = g.Sum(r => r.N), Count = g.Count(), Any = g.Any(r => r.N > 2), All = g.All(r => r.F), Has = g.Select(r => r.N).Contains(1) })
+                .Select(g => new { g.Key, Sum = g.Sum(r => r.N), Count = g.Count(), Any = g.Any(r => r.N > 2), All = g.All(r => r.F), Has = g.Select(r => r.N).Contains(1), First = g.Select(r => r.G).FirstOrDefault() })
                 .ToArray()
                 .OrderBy(g => g.Key)
                 .ToArray();
             Assert.Equal(new[] { "x", "y", "z" }, groups.Select(g => g.Key));
-            Assert.Equal(new { Key = "x", Sum = 4, Count = 2, Any = true, All = true, Has = true }, groups[0]);
-            Assert.Equal(new { Key = "y", Sum = 2, Count = 1, Any = false, All = false, Has = false }, groups[1]);
+            Assert.Equal(new { Key = "x", Sum = 4, Count = 2, Any = true, All = true, Has = true, First = "x" }, groups[0]);
+            Assert.Equal(new { Key = "y", Sum = 2, Count = 1, Any = false, All = false, Has = false, First = "y" }, groups[1]);
+        }
+
+        [Fact]
+        public void EachSourceRunsItsQueryInItsOwnContext()
+        {
+            var rows = new MultiQueryable<Row>(new ContextQuery<Row>(first), new ContextQuery<Row>(second));
+
+            Assert.Equal(new[] { 2, 3, 4 }, rows.Where(r => r.N > 1).Select(r => r.N).ToArray());
         }
 
         [Fact]

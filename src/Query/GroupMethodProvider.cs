@@ -91,9 +91,9 @@ namespace Telrovik.Utils.Query
                         // is expected to be an int.
                         return this.GetCount(inner);
                     // Only the parameterless FirstOrDefault is handled; the predicate overload
-                    // falls to the default branch and throws.
+                    // falls to the default branch and throws. The member of the first row is read.
                     case nameof(System.Linq.Enumerable.FirstOrDefault) when node.Method.GetParameters().Length == 1:
-                        return Expression.Call(firstOrDefaultMethod.MakeGenericMethod(this.groupCollectionType), this.groupExpression);
+                        return Expression.PropertyOrField(Expression.Call(firstOrDefaultMethod.MakeGenericMethod(this.groupCollectionType), this.groupExpression), this.member.Name);
                     default:
                         throw new NotSupportedException();
                 }

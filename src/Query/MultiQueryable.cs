@@ -89,10 +89,10 @@ namespace Telrovik.Utils.Query
             // A single source is returned as it is. Grouping and distinct already ran there, so
             // nothing needs recombining.
             if(queries.Length == 1) return queries[0];
-            // The per-source queries are chained with Queryable.Concat. Combine then redoes any
-            // trailing GroupBy/Select or Distinct across the merged rows, because each source
-            // applied them only to its own rows.
-            return Combine(queries.Aggregate(Queryable.Concat), Expression);
+            // The per-source queries are chained as enumerables, so each runs in its own provider.
+            // Combine then redoes any trailing GroupBy/Select or Distinct across the merged rows,
+            // because each source applied them only to its own rows.
+            return Combine(queries.Aggregate<IEnumerable<T>>(Enumerable.Concat), Expression);
         }
 
         /// <summary>
