@@ -16,29 +16,18 @@ namespace Telrovik.Utils.Tests
 
         private static bool IsWhite(Color color) => color.R == 255 && color.G == 255 && color.B == 255;
 
-        [Fact]
-        public void AppendSpacePadsAWideImageWithWhiteAboveAndBelow()
+        [Theory]
+        [InlineData(40, 10)]
+        [InlineData(10, 40)]
+        public void AppendSpaceCentresTheImageOnWhite(int width, int height)
         {
-            using (var image = CreateImage(40, 10))
+            using (var image = CreateImage(width, height))
             using (var padded = (Bitmap)image.AppendSpace(1, 1))
             {
                 Assert.Equal(new Size(40, 40), padded.Size);
-                Assert.True(IsWhite(padded.GetPixel(20, 5)));
+                Assert.True(IsWhite(padded.GetPixel(5, 5)));
                 Assert.False(IsWhite(padded.GetPixel(20, 20)));
-                Assert.True(IsWhite(padded.GetPixel(20, 35)));
-            }
-        }
-
-        [Fact]
-        public void AppendSpaceCentresATallImageHorizontally()
-        {
-            using (var image = CreateImage(10, 40))
-            using (var padded = (Bitmap)image.AppendSpace(1, 1))
-            {
-                Assert.Equal(new Size(40, 40), padded.Size);
-                Assert.True(IsWhite(padded.GetPixel(5, 20)));
-                Assert.False(IsWhite(padded.GetPixel(20, 20)));
-                Assert.True(IsWhite(padded.GetPixel(35, 20)));
+                Assert.True(IsWhite(padded.GetPixel(35, 35)));
             }
         }
 
