@@ -95,6 +95,8 @@ namespace Telrovik.Utils
                     // throws.
                     algorithm.Clear();
                     Array.Clear(passwordBytes, 0, passwordBytes.Length);
+                    if (unmanagedString != IntPtr.Zero)
+                        Marshal.Copy(new byte[maxByteCount], 0, unmanagedString, maxByteCount);
                     Marshal.FreeHGlobal(unmanagedString);
                     Marshal.ZeroFreeBSTR(bstr);
                 }
