@@ -35,19 +35,20 @@ namespace Telrovik.Utils
             {
                 bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
 
-                var g = Graphics.FromImage(bitmap);
-                g.Clear(Color.White);
-                var offsetX = 0;
-                var offsetY = 0;
-                // The image is centred: a wide one vertically, a tall one horizontally.
-                if (image.Width == width)
-                    offsetY = (height - image.Height) / 2;
-                else
-                    offsetX = (width - image.Width) / 2;
-                g.DrawImage(image, offsetX, offsetY);
+                using (var g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(Color.White);
+                    var offsetX = 0;
+                    var offsetY = 0;
+                    // The image is centred: a wide one vertically, a tall one horizontally.
+                    if (image.Width == width)
+                        offsetY = (height - image.Height) / 2;
+                    else
+                        offsetX = (width - image.Width) / 2;
+                    g.DrawImage(image, offsetX, offsetY);
+                }
 
                 // The clone is returned because the bitmap is disposed on leaving the using block.
-                // The Graphics objects are never disposed.
                 return (Image)bitmap.Clone();
             }
         }
@@ -76,19 +77,21 @@ namespace Telrovik.Utils
             {
                 bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
 
-                var g = Graphics.FromImage(bitmap);
-                g.CompositingMode = CompositingMode.SourceCopy;
-                g.CompositingQuality = CompositingQuality.HighQuality;
-                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                g.SmoothingMode = SmoothingMode.HighQuality;
-                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                using (var wrapMode = new ImageAttributes())
+                using (var g = Graphics.FromImage(bitmap))
                 {
-                    // TileFlipXY keeps edge pixels from blending with transparency during bicubic
-                    // sampling.
-                    wrapMode.SetWrapMode(WrapMode.TileFlipXY);
-                    g.DrawImage(image, new Rectangle(0, 0, width, height), 0, 0, image.Width, image.Height,
-                        GraphicsUnit.Pixel, wrapMode);
+                    g.CompositingMode = CompositingMode.SourceCopy;
+                    g.CompositingQuality = CompositingQuality.HighQuality;
+                    g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                    g.SmoothingMode = SmoothingMode.HighQuality;
+                    g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                    using (var wrapMode = new ImageAttributes())
+                    {
+                        // TileFlipXY keeps edge pixels from blending with transparency during bicubic
+                        // sampling.
+                        wrapMode.SetWrapMode(WrapMode.TileFlipXY);
+                        g.DrawImage(image, new Rectangle(0, 0, width, height), 0, 0, image.Width, image.Height,
+                            GraphicsUnit.Pixel, wrapMode);
+                    }
                 }
 
                 return (Image)bitmap.Clone();
