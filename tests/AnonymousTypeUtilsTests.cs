@@ -127,6 +127,10 @@ namespace Telrovik.Utils.Tests
             Assert.Equal("d", described.GetProperty("A").GetCustomAttribute<DescriptionAttribute>().Description);
             Assert.Null(plain.GetProperty("A").GetCustomAttribute<DescriptionAttribute>());
             Assert.NotEqual(plain.GetGenericTypeDefinition(), described.GetGenericTypeDefinition());
+
+            var again = new[] { new PropertyDefinition.AttributeInfo(() => new DescriptionAttribute("d")) };
+            Assert.Equal(attributes[0].GetHashCode(), again[0].GetHashCode());
+            Assert.Equal(new PropertyDefinition("A", typeof(int), attributes).GetHashCode(), new PropertyDefinition("A", typeof(int), again).GetHashCode());
         }
 
         [Fact]

@@ -110,9 +110,10 @@ namespace Telrovik.Utils.AnonymousTypes
 			{
 				var hashCode = 931916908;
 				hashCode = hashCode * -1521134295 + EqualityComparer<ConstructorInfo>.Default.GetHashCode(Constructor);
-				hashCode = hashCode * -1521134295 + EqualityComparer<IEnumerable<object>>.Default.GetHashCode(ConstructorArguments);
-				hashCode = hashCode * -1521134295 + EqualityComparer<IDictionary<PropertyInfo, object>>.Default.GetHashCode(Properties);
-				hashCode = hashCode * -1521134295 + EqualityComparer<IDictionary<FieldInfo, object>>.Default.GetHashCode(Fields);
+				// The contents are hashed in enumeration order, as Equals compares them.
+				hashCode = ConstructorArguments.Aggregate(hashCode, (h, a) => h * -1521134295 + EqualityComparer<object>.Default.GetHashCode(a));
+				hashCode = Properties.Aggregate(hashCode, (h, p) => h * -1521134295 + p.GetHashCode());
+				hashCode = Fields.Aggregate(hashCode, (h, f) => h * -1521134295 + f.GetHashCode());
 				return hashCode;
 			}
 		}
@@ -135,7 +136,7 @@ namespace Telrovik.Utils.AnonymousTypes
 			var hashCode = -845429914;
 			hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Name);
 			hashCode = hashCode * -1521134295 + EqualityComparer<Type>.Default.GetHashCode(Type);
-			hashCode = hashCode * -1521134295 + EqualityComparer<IEnumerable<AttributeInfo>>.Default.GetHashCode(Attributes);
+			hashCode = Attributes.Aggregate(hashCode, (h, a) => h * -1521134295 + a.GetHashCode());
 			return hashCode;
 		}
 	}
