@@ -57,19 +57,20 @@ namespace Telrovik.Utils
                     else
                     {
                         // The longest matching name wins, so with names "Sum" and "SumTotal" the
-                        // path "SumTotalX" picks "SumTotal" and continues with "X".
-                        string item = tupleNames.Where(t => path.StartsWith(t)).OrderByDescending(p => p.Length).FirstOrDefault();
-                        index = Array.IndexOf(tupleNames, item);
+                        // path "SumTotalX" picks "SumTotal" and continues with "X". Unnamed elements
+                        // have a null name and never match.
+                        string item = tupleNames.Where(t => t != null && path.StartsWith(t)).OrderByDescending(p => p.Length).FirstOrDefault();
+                        index = item == null ? -1 : Array.IndexOf(tupleNames, item);
                         part = type.GetField($"Item{index + 1}");
-                        newPath = path.Substring(item.Length);
+                        newPath = path.Substring(item?.Length ?? 0);
                     }
                 }
                 else
                 {
-                    // Without tuple names the path is split on public property names only, longest
-                    // prefix first; fields are not considered here.
-                    part = type.GetProperties().Where(p => path.StartsWith(p.Name)).OrderByDescending(p => p.Name.Length).FirstOrDefault();
-                    newPath = path.Substring(part.Name.Length);
+                    // Without tuple names the path is split on public property and field names,
+                    // longest prefix first.
+                    part = type.GetProperties().Cast<MemberInfo>().Concat(type.GetFields()).Where(p => path.StartsWith(p.Name)).OrderByDescending(p => p.Name.Length).FirstOrDefault();
+                    newPath = path.Substring(part?.Name.Length ?? 0);
                 }
 
                 if (part is PropertyInfo propertyInfo)
@@ -87,7 +88,7 @@ namespace Telrovik.Utils
                 }
                 else
                 {
-                    throw new NotImplementedException();
+                    throw new ArgumentException($"Der Pfad '{path}' benennt kein Element von {type}.", nameof(path));
                 }
             }
 

@@ -10,6 +10,8 @@ namespace Telrovik.Utils.Tests
             public (int Sum, string Title) Totals { get; set; }
             public string Name { get; set; }
             public string NameSuffix { get; set; }
+            public (int, string Label) Pair { get; set; }
+            public string Note;
         }
 
         [Fact]
@@ -27,6 +29,12 @@ namespace Telrovik.Utils.Tests
             (int Count, (string Inner, int Total) Nested) tuple = (1, ("i", 2));
             Assert.Equal(2, TupleUtils.GetValue(tuple, "NestedItem2", new[] { "Count", "Nested" }, out valueType));
             Assert.Throws<ArgumentNullException>(() => TupleUtils.GetValue(new Report(), "NameLength"));
+
+            report.Pair = (0, "L");
+            Assert.Equal(1, TupleUtils.GetValue(report, "PairLabelLength"));
+            Assert.Null(TupleUtils.GetValue(report, "Note", out valueType));
+            Assert.Equal(typeof(string), valueType);
+            Assert.Throws<ArgumentException>(() => TupleUtils.GetValue(report, "Unknown"));
         }
     }
 }
