@@ -103,6 +103,9 @@ namespace Telrovik.Utils.Tests
             Assert.Equal(new[] { "x", "y", "z" }, groups.Select(g => g.Key));
             Assert.Equal(new { Key = "x", Sum = 4, Count = 2, Any = true, All = true, Has = true, First = "x" }, groups[0]);
             Assert.Equal(new { Key = "y", Sum = 2, Count = 1, Any = false, All = false, Has = false, First = "y" }, groups[1]);
+
+            var rowsOfX = rows.GroupBy(r => r.G).Select(g => new { g.Key, Rows = (object)g }).ToArray().Single(g => g.Key == "x");
+            Assert.Equal(2, ((IEnumerable<object>)rowsOfX.Rows).Count());
         }
 
         [Fact]

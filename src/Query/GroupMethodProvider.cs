@@ -48,6 +48,8 @@ namespace Telrovik.Utils.Query
 
             private static readonly MethodInfo selectManyMethod = ((Expression<Action>)(() => Enumerable.SelectMany(default(IEnumerable<object>), (Func<object, IEnumerable<object>>)(x => new object[0])))).GetGenericMethod();
 
+            private static readonly MethodInfo selectMethod = ((Expression<Action>)(() => Enumerable.Select(default(IEnumerable<object>), (Func<object, object>)(x => x)))).GetGenericMethod();
+
             private readonly Expression groupExpression;
             private readonly Expression originalGroupExpression;
             private readonly Type groupCollectionType;
@@ -180,9 +182,8 @@ namespace Telrovik.Utils.Query
                         type = targetType.GenericTypeArguments[0];
                     }
 
-                    // Flattening a member that is not a collection requires it to be an
-                    // IEnumerable of that type.
-                    var method = selectManyMethod.MakeGenericMethod(this.groupCollectionType, type);
+                    // A member that is not a collection is selected as it is, not flattened.
+                    var method = (type == accessExpression.Type ? selectMethod : selectManyMethod).MakeGenericMethod(this.groupCollectionType, type);
                     var selectManyCall = Expression.Call(method, this.groupExpression, selector);
 
                     var keyType = this.groupExpression.Type.GenericTypeArguments[0];
