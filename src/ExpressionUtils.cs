@@ -22,7 +22,7 @@ namespace Telrovik.Utils
 
             Expression res;
             Type type;
-            if (Nullable.GetUnderlyingType(instance.Type.GetProperty(propertyName).PropertyType) != null)
+            if (Nullable.GetUnderlyingType(Expression.PropertyOrField(instance, propertyName).Type) != null)
             {
                 // "value" is matched without regard to case, so it binds to Nullable<T>.Value.
                 res = Expression.Property(Expression.PropertyOrField(instance, propertyName), "value");
