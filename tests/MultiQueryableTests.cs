@@ -105,7 +105,7 @@ namespace Telrovik.Utils.Tests
             Assert.Equal(new { Key = "y", Sum = 2, Count = 1, Any = false, All = false, Has = false, First = "y" }, groups[1]);
 
             var rowsOfX = rows.GroupBy(r => r.G).Select(g => new { g.Key, Rows = (object)g }).ToArray().Single(g => g.Key == "x");
-            Assert.Equal(2, ((IEnumerable<object>)rowsOfX.Rows).Count());
+            Assert.Equal(new[] { 1, 3 }, ((IEnumerable<object>)rowsOfX.Rows).Cast<Row>().Select(r => r.N).OrderBy(n => n));
         }
 
         [Fact]

@@ -170,7 +170,15 @@ namespace Telrovik.Utils.Query
                 if (node == this.originalGroupExpression)
                 {
                     var pe = Expression.Parameter(this.groupCollectionType);
-                    var accessExpression = Expression.Property(pe, this.member.Name);
+                    Expression accessExpression = Expression.Property(pe, this.member.Name);
+                    // A member that holds the group as object or as a plain sequence holds each
+                    // source's rows; it is read as a sequence of them, so the rows are flattened.
+                    var rowsType = typeof(IEnumerable<>).MakeGenericType(this.originalGroupExpression.Type.GenericTypeArguments[1]);
+                    if (accessExpression.Type.IsAssignableFrom(rowsType))
+                    {
+                        accessExpression = Expression.Convert(accessExpression, rowsType);
+                    }
+
                     var selector = Expression.Lambda(accessExpression, pe);
                     var type = accessExpression.Type;
                     // For collection members the element type is flattened; other members keep
