@@ -106,6 +106,9 @@ namespace Telrovik.Utils.Tests
 
             var rowsOfX = rows.GroupBy(r => r.G).Select(g => new { g.Key, Rows = (object)g }).ToArray().Single(g => g.Key == "x");
             Assert.Equal(new[] { 1, 3 }, ((IEnumerable<object>)rowsOfX.Rows).Cast<Row>().Select(r => r.N).OrderBy(n => n));
+
+            var wideX = rows.GroupBy(r => r.G).Select(g => new { g.Key, Sum = (long)g.Sum(r => r.N), Count = (long)g.Count() }).ToArray().Single(g => g.Key == "x");
+            Assert.Equal(new { Key = "x", Sum = 4L, Count = 2L }, wideX);
         }
 
         [Fact]

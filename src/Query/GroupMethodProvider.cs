@@ -89,8 +89,8 @@ namespace Telrovik.Utils.Query
                     case nameof(System.Linq.Enumerable.Contains):
                         return this.GetAny(inner);
                     case nameof(System.Linq.Enumerable.Count):
-                        // Count is turned into a sum of the member over the group, so the member
-                        // is expected to be an int.
+                        // Count is turned into a sum of the member over the group, in the member's
+                        // own type, such as long.
                         return this.GetCount(inner);
                     // Only the parameterless FirstOrDefault is handled; the predicate overload
                     // falls to the default branch and throws. The member of the first row is read.
@@ -103,6 +103,13 @@ namespace Telrovik.Utils.Query
 
             private MethodCallExpression GetSum(Type sumType, Expression inner)
             {
+                // A member wider than the sum, such as long for an int sum, is summed in its own
+                // type.
+                if (Nullable.GetUnderlyingType(((LambdaExpression)inner).ReturnType) != sumType)
+                {
+                    sumType = ((LambdaExpression)inner).ReturnType;
+                }
+
                 var method = sumMethods.Single(m => m.ReturnType == sumType).MakeGenericMethod(this.groupCollectionType);
                 // A nullable selector is wrapped so null elements add zero, matching the
                 // non-nullable Sum overload found above.
@@ -131,7 +138,7 @@ namespace Telrovik.Utils.Query
 
             private MethodCallExpression GetCount(Expression inner)
             {
-                var method = sumMethods.Single(m => m.ReturnType == typeof(int)).MakeGenericMethod(this.groupCollectionType);
+                var method = sumMethods.Single(m => m.ReturnType == ((LambdaExpression)inner).ReturnType).MakeGenericMethod(this.groupCollectionType);
                 return Expression.Call(method, this.groupExpression, inner);
             }
 
