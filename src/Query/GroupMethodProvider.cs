@@ -14,17 +14,17 @@ namespace Telrovik.Utils.Query
     internal class GroupMethodProvider : ExpressionVisitor
     {
         private readonly Expression groupExpression;
-        private readonly Expression orignalGroupExpression;
+        private readonly Expression originalGroupExpression;
 
-        public GroupMethodProvider(Expression groupExpression, Expression orignalGroupExpression)
+        public GroupMethodProvider(Expression groupExpression, Expression originalGroupExpression)
         {
             this.groupExpression = groupExpression ?? throw new ArgumentNullException(nameof(groupExpression));
-            this.orignalGroupExpression = orignalGroupExpression;
+            this.originalGroupExpression = originalGroupExpression;
         }
 
         public Expression Provide(Expression expression, MemberInfo member)
         {
-            return new Visitor(this.groupExpression, this.orignalGroupExpression, member).Visit(expression);
+            return new Visitor(this.groupExpression, this.originalGroupExpression, member).Visit(expression);
         }
 
         private class Visitor : ExpressionVisitor
@@ -199,13 +199,13 @@ namespace Telrovik.Utils.Query
 
                     // A member that is not a collection is selected as it is, not flattened.
                     var method = (type == accessExpression.Type ? selectMethod : selectManyMethod).MakeGenericMethod(this.groupCollectionType, type);
-                    var selectManyCall = Expression.Call(method, this.groupExpression, selector);
+                    var valuesCall = Expression.Call(method, this.groupExpression, selector);
 
                     var keyType = this.groupExpression.Type.GenericTypeArguments[0];
                     var fakeGroupingType = typeof(FakeGrouping<,>).MakeGenericType(keyType, type);
                     var keyExpression = Expression.Property(this.groupExpression, nameof(IGrouping<int, int>.Key));
 
-                    return Expression.New(fakeGroupingType.GetConstructors().Single(), keyExpression, selectManyCall);
+                    return Expression.New(fakeGroupingType.GetConstructors().Single(), keyExpression, valuesCall);
                 }
 
                 return base.VisitParameter(node);
