@@ -239,22 +239,22 @@ namespace Telrovik.Utils.Query
             {
                 // Every grouped member must appear in the select. Otherwise GetGroupMember throws,
                 // because the key cannot be rebuilt from the merged rows.
-                var groupMethods = grouping.ToDictionary(m => m, GetGroupMember);
+                var groupMembers = grouping.ToDictionary(m => m, GetGroupMember);
 
                 switch(keySelector.Body)
                 {
                     case MemberInitExpression _:
-                        groupKeyExpression = Expression.MemberInit(Expression.New(typeof(TKey)), groupMethods.Select(b => Expression.Bind(b.Key, b.Value)));
+                        groupKeyExpression = Expression.MemberInit(Expression.New(typeof(TKey)), groupMembers.Select(b => Expression.Bind(b.Key, b.Value)));
                         break;
                     case NewExpression @new:
                         // Nullable and non-nullable forms of the same type are bridged with
                         // Convert, because the constructor needs its exact parameter types.
-                        var args = groupMethods.Select(e => e.Key is PropertyInfo p && (Nullable.GetUnderlyingType(p.PropertyType) == e.Value.Type || Nullable.GetUnderlyingType(e.Value.Type) == p.PropertyType) ? Expression.Convert(e.Value, p.PropertyType) : (Expression)e.Value);
-                        groupKeyExpression = Expression.New(@new.Constructor, args, groupMethods.Keys);
+                        var args = groupMembers.Select(e => e.Key is PropertyInfo p && (Nullable.GetUnderlyingType(p.PropertyType) == e.Value.Type || Nullable.GetUnderlyingType(e.Value.Type) == p.PropertyType) ? Expression.Convert(e.Value, p.PropertyType) : (Expression)e.Value);
+                        groupKeyExpression = Expression.New(@new.Constructor, args, groupMembers.Keys);
                         break;
                     case MemberExpression _ :
                         // A key made of a single member maps to exactly one expression.
-                        groupKeyExpression = groupMethods.Values.Single();
+                        groupKeyExpression = groupMembers.Values.Single();
                         break;
                     default :
                         throw new ArgumentException("Ungültiger Gruppierungstyp");
@@ -491,7 +491,6 @@ namespace Telrovik.Utils.Query
             }
             private Expression VisitSum(MethodCallExpression node)
             {
-                var returnType = node.Method.ReturnType;
                 // The combining Sum overload is picked by the original's return type, for example
                 // int? with int?.
                 var method = sumMethods.Single(m => m.ReturnType == node.Method.ReturnType);
@@ -500,19 +499,19 @@ namespace Telrovik.Utils.Query
 
             private Expression VisitFirstOrDefault(MethodCallExpression node)
             {
-                return Expression.Call(firstOrDefaultMethod, Visit(node.Arguments[0]), genericExpression);
+                return Expression.Call(firstOrDefaultMethod, Visit(node.Arguments[0]), notNullExpression);
             }
             private Expression VisitFirst(MethodCallExpression node)
             {
-                return Expression.Call(firstMethod, Visit(node.Arguments[0]), genericExpression);
+                return Expression.Call(firstMethod, Visit(node.Arguments[0]), notNullExpression);
             }
             private Expression VisitSingleOrDefault(MethodCallExpression node)
             {
-                return Expression.Call(singleOrDefaultMethod, Visit(node.Arguments[0]), genericExpression);
+                return Expression.Call(singleOrDefaultMethod, Visit(node.Arguments[0]), notNullExpression);
             }
             private Expression VisitSingle(MethodCallExpression node)
             {
-                return Expression.Call(singleMethod, Visit(node.Arguments[0]), genericExpression);
+                return Expression.Call(singleMethod, Visit(node.Arguments[0]), notNullExpression);
             }
 
             private static readonly Expression<Func<bool, bool>> boolExpression = e => e;
@@ -574,26 +573,26 @@ namespace Telrovik.Utils.Query
                     {
                         IEnumerable<IQueryable<TElement>> GetQuery(Expression originalExpression)
                         {
-                            Expression nullExpression = originalExpression;
+                            Expression rootExpression = originalExpression;
                             // Walks down the first arguments to the root constant, which holds the
                             // queryable that the chain started from.
-                            while(nullExpression is MethodCallExpression m)
+                            while(rootExpression is MethodCallExpression m)
                             {
-                                nullExpression = m.Arguments[0];
+                                rootExpression = m.Arguments[0];
                             }
-                            var query = ((IQueryable)((ConstantExpression)nullExpression).Value).Provider.CreateQuery<TElement>(originalExpression);
+                            var query = ((IQueryable)((ConstantExpression)rootExpression).Value).Provider.CreateQuery<TElement>(originalExpression);
                             if(query.Provider is IGetQueries gq)
                             {
-                                var queryF = query.Expression;
+                                var queryExpression = query.Expression;
                                 // A grouped side cannot be flattened, since its groups would not
                                 // be recombined across the combined list.
-                                while(queryF is MethodCallExpression m && m.Method.DeclaringType == typeof(Queryable))
+                                while(queryExpression is MethodCallExpression m && m.Method.DeclaringType == typeof(Queryable))
                                 {
                                     if(m.Method.Name == "GroupBy")
                                     {
                                         throw new NotSupportedException(mce.Method.Name + " wird für MultiQueryable nicht unterstützt, wenn dieses gruppiert wird.");
                                     }
-                                    queryF = m.Arguments[0];
+                                    queryExpression = m.Arguments[0];
                                 }
                                 return gq.GetQueries<TElement>(query.Expression).ToArray();
                             }
@@ -626,7 +625,7 @@ namespace Telrovik.Utils.Query
 
         private class ReplaceQueryVisitor : ExpressionVisitor
         {
-            protected static readonly Expression<Func<T, bool>> genericExpression = e => e != null;
+            protected static readonly Expression<Func<T, bool>> notNullExpression = e => e != null;
             protected readonly IQueryable queryable;
 
             public ReplaceQueryVisitor(IQueryable queryable)
@@ -660,14 +659,14 @@ namespace Telrovik.Utils.Query
                             // used.
                             var first = AssemblyUtils.GetGenericMethod(() => Queryable.FirstOrDefault<object>(null, o => false)).MakeGenericMethod(typeof(T));
                             var sourceF = Visit(node.Arguments[0]);
-                            var predF = node.Arguments.Count == 2 ? node.Arguments[1] : genericExpression;
+                            var predF = node.Arguments.Count == 2 ? node.Arguments[1] : notNullExpression;
                             return Expression.Call(first, sourceF, predF);
                         case nameof(Queryable.Single):
                             // Single becomes SingleOrDefault per source. Several matches within
                             // one source still throw.
                             var single = AssemblyUtils.GetGenericMethod(() => Queryable.SingleOrDefault<object>(null, o => false)).MakeGenericMethod(typeof(T));
                             var sourceS = Visit(node.Arguments[0]);
-                            var predS = node.Arguments.Count == 2 ? node.Arguments[1] : genericExpression;
+                            var predS = node.Arguments.Count == 2 ? node.Arguments[1] : notNullExpression;
                             return Expression.Call(single, sourceS, predS);
                         case nameof(Queryable.Union):
                         case "Concat":
