@@ -851,12 +851,9 @@ namespace Telrovik.Utils.AnonymousTypes
 			foreach (var pair in fieldBuilders.Select((fieldBuilder, index) => new { fieldBuilder, index }))
 			{
 				ilGenerator.Emit(OpCodes.Ldarg_0);  // Push "this" onto the stack
-				// Setting values
-				var fBuilder = pair.fieldBuilder;
 				// Ldarg_1 to Ldarg_3 are the short forms for the first three arguments. The byte
 				// operand of Ldarg_S limits this path to 255 arguments.
-				int index = pair.index;
-				switch (index)
+				switch (pair.index)
 				{
 					case 0:
 						ilGenerator.Emit(OpCodes.Ldarg_1);  // Push "value<index>" onto the stack
@@ -869,13 +866,13 @@ namespace Telrovik.Utils.AnonymousTypes
 						break;
 					default:
 						// index + 1 skips this. The cast to byte wraps above 254 parameters.
-						ilGenerator.Emit(OpCodes.Ldarg_S, (byte)(index + 1));// Push "value<index>" onto the stack
+						ilGenerator.Emit(OpCodes.Ldarg_S, (byte)(pair.index + 1));// Push "value<index>" onto the stack
 						break;
 				}
 
 				// Fields are assigned before the parent constructor runs, so parent constructor
 				// code already sees the values.
-				ilGenerator.Emit(OpCodes.Stfld, fBuilder);  // Sets the "value<index+1>" field.
+				ilGenerator.Emit(OpCodes.Stfld, pair.fieldBuilder);  // Sets the "value<index+1>" field.
 			}
 
 			// Call the parameterless parent constructor
@@ -918,8 +915,7 @@ namespace Telrovik.Utils.AnonymousTypes
 			{
 				// Arguments are pushed in declaration order, so the base constructor receives them
 				// unchanged.
-				int index = pair.index;
-				switch (index)
+				switch (pair.index)
 				{
 					case 0:
 						ilGenerator.Emit(OpCodes.Ldarg_1);  // Push "value<index>" onto the stack
@@ -931,7 +927,7 @@ namespace Telrovik.Utils.AnonymousTypes
 						ilGenerator.Emit(OpCodes.Ldarg_3);  // Push "value<index>" onto the stack
 						break;
 					default:
-						ilGenerator.Emit(OpCodes.Ldarg_S, (byte)(index + 1));// Push "value<index>" onto the stack
+						ilGenerator.Emit(OpCodes.Ldarg_S, (byte)(pair.index + 1));// Push "value<index>" onto the stack
 						break;
 				}
 			}
@@ -1180,8 +1176,8 @@ namespace Telrovik.Utils.AnonymousTypes
 			ilGenerator.Emit(OpCodes.Newobj, typeof(StringBuilder).GetConstructor(Type.EmptyTypes)); // push the string builder on the stack
 			ilGenerator.Emit(OpCodes.Stloc_0);             // store into local-0
 
-			var methodInfo1 = typeof(StringBuilder).GetMethod("Append", new[] { typeof(string) });
-			var methodInfo2 = typeof(StringBuilder).GetMethod("Append", new[] { typeof(object) });
+			var appendStringMethod = typeof(StringBuilder).GetMethod("Append", new[] { typeof(string) });
+			var appendObjectMethod = typeof(StringBuilder).GetMethod("Append", new[] { typeof(object) });
 
 			bool isFirst = true;
 			// The text is { A = 1, B = x }. The literal parts are fixed while the type is built,
@@ -1209,7 +1205,7 @@ namespace Telrovik.Utils.AnonymousTypes
 				ilGenerator.Emit(OpCodes.Ldloc_0);     // push the string builder on the stack
 				ilGenerator.Emit(OpCodes.Ldstr, stringBuilder.ToString());           	 // push constant string
 				// Call StringBuilder.Append(string)
-				ilGenerator.Emit(OpCodes.Callvirt, methodInfo1);
+				ilGenerator.Emit(OpCodes.Callvirt, appendStringMethod);
 				ilGenerator.Emit(OpCodes.Pop);         // discard return value
 
 				// Append value
@@ -1221,7 +1217,7 @@ namespace Telrovik.Utils.AnonymousTypes
 
 				// Call StringBuilder.Append(object)
 				ilGenerator.Emit(OpCodes.Box, field.FieldType);
-				ilGenerator.Emit(OpCodes.Callvirt, methodInfo2);
+				ilGenerator.Emit(OpCodes.Callvirt, appendObjectMethod);
 				ilGenerator.Emit(OpCodes.Pop);                  // discard return value
 			}
 
@@ -1229,7 +1225,7 @@ namespace Telrovik.Utils.AnonymousTypes
 
 			ilGenerator.Emit(OpCodes.Ldloc_0);     // push the string builder on the stack
 			ilGenerator.Emit(OpCodes.Ldstr, " }");             // Append closing brace
-			ilGenerator.Emit(OpCodes.Callvirt, methodInfo1);
+			ilGenerator.Emit(OpCodes.Callvirt, appendStringMethod);
 			ilGenerator.Emit(OpCodes.Pop);         // discard return value
 
 			// Convert the built string to the override method return value
@@ -1267,7 +1263,7 @@ namespace Telrovik.Utils.AnonymousTypes
 
 			// The generic CompareExchange closed over the handler type allows an atomic swap of
 			// the delegate field.
-			MethodInfo CompareExchangeeMeth = AssemblyUtils.GetGenericMethod(() => Interlocked.CompareExchange<object>(ref nullObj, null, null),
+			MethodInfo compareExchangeMethod = AssemblyUtils.GetGenericMethod(() => Interlocked.CompareExchange<object>(ref nullObj, null, null),
 						typeof(PropertyChangedEventHandler));
 
 			ilGenerator1.Emit(OpCodes.Ldarg_0);     // push "this" onto the stack
@@ -1292,7 +1288,7 @@ namespace Telrovik.Utils.AnonymousTypes
 			ilGenerator1.Emit(OpCodes.Ldflda, propertyChangedField); // load address of backing-field (instance value)
 			ilGenerator1.Emit(OpCodes.Ldloc_2);         // load local-2 (delegate instance)
 			ilGenerator1.Emit(OpCodes.Ldloc_1);         // load local-1
-			ilGenerator1.Emit(OpCodes.Call, CompareExchangeeMeth); // exchange backing-field with local-2 if it still equals local-1
+			ilGenerator1.Emit(OpCodes.Call, compareExchangeMethod); // exchange backing-field with local-2 if it still equals local-1
 
 			ilGenerator1.Emit(OpCodes.Stloc_0);         // store output value in local-0
 			ilGenerator1.Emit(OpCodes.Ldloc_0);         // load local-0, objpropertyChangedField
@@ -1330,7 +1326,7 @@ namespace Telrovik.Utils.AnonymousTypes
 			ilGenerator2.Emit(OpCodes.Ldflda, propertyChangedField);
 			ilGenerator2.Emit(OpCodes.Ldloc_2);         // load local-2
 			ilGenerator2.Emit(OpCodes.Ldloc_1);         // load local-1
-			ilGenerator2.Emit(OpCodes.Call, CompareExchangeeMeth);
+			ilGenerator2.Emit(OpCodes.Call, compareExchangeMethod);
 			ilGenerator2.Emit(OpCodes.Stloc_0);         // store output value in local-0
 			ilGenerator2.Emit(OpCodes.Ldloc_0);         // load local-0
 			ilGenerator2.Emit(OpCodes.Ldloc_1);         // load local-1
