@@ -98,12 +98,11 @@ namespace Telrovik.Utils
         /// </summary>
         private static IEnumerable<Type> GetTypesDerived(Type baseType, Assembly assembly, bool referenced)
         {
-            // This local list hides the static cache field of the same name.
-            var assemblies = new List<Assembly> { assembly };
+            var searchedAssemblies = new List<Assembly> { assembly };
             if (referenced)
-                assemblies.AddRange(GetAllReferencedAssemblies(assembly));
+                searchedAssemblies.AddRange(GetAllReferencedAssemblies(assembly));
 
-            foreach (var item in assemblies)
+            foreach (var item in searchedAssemblies)
                 foreach (var type in item.GetTypes())
                     if (baseType.IsAssignableFrom(type))
                         yield return type;
