@@ -65,11 +65,11 @@ namespace Telrovik.Utils
                     bstr = Marshal.SecureStringToBSTR(secureString);
 
                     char* valuePtr = (char*)bstr.ToPointer();
-                    byte* ptr1 = (byte*)unmanagedString.ToPointer();
+                    byte* unmanagedPtr = (byte*)unmanagedString.ToPointer();
                     // Encodes to UTF-16 into the unmanaged buffer, but only the byte count is used
                     // from that. The bytes themselves are copied from the BSTR, which holds the
                     // same UTF-16 data.
-                    int byteCount = UnicodeEncoding.Unicode.GetBytes(valuePtr, secureString.Length, ptr1, maxByteCount);
+                    int byteCount = UnicodeEncoding.Unicode.GetBytes(valuePtr, secureString.Length, unmanagedPtr, maxByteCount);
                     passwordBytes = new byte[byteCount + salt.Length];
                     Marshal.Copy(bstr, passwordBytes, 0, byteCount);
 

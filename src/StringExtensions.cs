@@ -20,11 +20,9 @@ namespace Telrovik.Utils
             if (secureString == null)
                 throw new ArgumentNullException("secureString");
 
-            var stringToSet = content;
-            for (int i = 0; i < stringToSet.Length; i++)
+            for (int i = 0; i < content.Length; i++)
             {
-                char c = stringToSet[i];
-                secureString.AppendChar(c);
+                secureString.AppendChar(content[i]);
             }
 
             secureString.MakeReadOnly();
