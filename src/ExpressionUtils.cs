@@ -22,7 +22,8 @@ namespace Telrovik.Utils
 
             Expression res;
             Type type;
-            if (Nullable.GetUnderlyingType(Expression.PropertyOrField(instance, propertyName).Type) != null)
+            var propExpr = Expression.PropertyOrField(instance, propertyName);
+            if (Nullable.GetUnderlyingType(propExpr.Type) != null)
             {
                 // "value" is matched without regard to case, so it binds to Nullable<T>.Value.
                 res = Expression.Property(Expression.PropertyOrField(instance, propertyName), "value");
@@ -37,7 +38,6 @@ namespace Telrovik.Utils
                     type);
             }
 
-            var propExpr = Expression.PropertyOrField(instance, propertyName);
             if (propertyNames.Length == 0)
                 return propExpr;
 
